@@ -382,7 +382,7 @@ namespace FlightMap
             }
         }
 
-        public static Vector2 Measure(string text, int fontSize)
+        public static Vector2 Measure(string text, int fontSize = 13)
         {
             var style = Label;
             style.fontSize = fontSize;

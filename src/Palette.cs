@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace FlightMap
 {
+    internal enum MapStyle { Classic, Night, Chart }
+
     /// <summary>
     /// The colours one chart style draws with.
     /// </summary>

@@ -15,6 +15,10 @@ using UnityEngine.InputSystem;
 
 namespace FlightMap
 {
+    internal enum MinimapCorner { TopLeft, TopRight, BottomLeft, BottomRight }
+
+    internal enum TrafficLabelMode { Off, Name, NameAndAltitude }
+
     /// <summary>
     /// Plug-in entry point. It binds the settings, runs the per-frame craft, route, traffic and key
     /// updates, and draws the minimap, guidance panel and full map in OnGUI. Per-flight state is

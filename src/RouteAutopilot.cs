@@ -16,6 +16,8 @@ using UnityEngine;
 
 namespace FlightMap
 {
+    internal enum AutopilotMode { Off, Route, Approach }
+
     internal static class RouteAutopilot
     {
         private const float TerrainClearance = 100f;      // clearance below which the terrain climb starts, metres

@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace FlightMap
 {
+    internal enum VerticalTask { Hold, Climb, Track }
+
     // Altitude hold. The altitude loop is kept apart from the vertical-speed loop:
     // altitude sets a VSR, and the VSR is rate-limited into a *reference*. That is a
     // smooth path whose slope is the commanded acceleration. Everything below it works
