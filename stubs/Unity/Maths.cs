@@ -36,17 +36,9 @@ namespace UnityEngine
 
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
 
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
 
-        public static Vector2 operator *(float d, Vector2 a) => a * d;
-
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
@@ -74,14 +66,12 @@ namespace UnityEngine
 
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
-        public static Vector3 Cross(Vector3 a, Vector3 b) =>
+        internal static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
 
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
 
@@ -148,8 +138,6 @@ namespace UnityEngine
 
         public static float Abs(float f) => Math.Abs(f);
 
-        public static int Abs(int i) => Math.Abs(i);
-
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
@@ -182,8 +170,6 @@ namespace UnityEngine
         }
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
 

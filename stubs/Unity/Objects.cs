@@ -12,7 +12,7 @@ namespace UnityEngine
     public class Object
     {
         private static int _lastId;
-        private readonly int _id = System.Threading.Interlocked.Increment(ref _lastId);
+        private readonly int _id = ++_lastId;
         private string _name = "";
 
         /// <summary>Live components, for FindObjectsByType.</summary>
@@ -24,19 +24,14 @@ namespace UnityEngine
 
         public int GetInstanceID() => _id;
 
-        public static void Destroy(Object obj) => obj?.OnDestroy();
+        public static void Destroy(Object obj) => obj?.MarkDestroyed();
 
-        public static void DestroyImmediate(Object obj) => obj?.OnDestroy();
+        public static void DestroyImmediate(Object obj) => obj?.MarkDestroyed();
 
-        internal virtual void OnDestroy() => Destroyed = true;
+        internal virtual void MarkDestroyed() => Destroyed = true;
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            lock (Live)
-            {
-                return Live.OfType<T>().ToArray();
-            }
-        }
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
+            Live.OfType<T>().ToArray();
 
         // Unity's null check: a destroyed object compares equal to null.
         public static bool operator ==(Object x, Object y)
@@ -62,10 +57,6 @@ namespace UnityEngine
     {
         private readonly List<Component> _components = new List<Component>();
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -79,10 +70,7 @@ namespace UnityEngine
             var component = Activator.CreateInstance<T>();
             component.gameObject = this;
             _components.Add(component);
-            lock (Live)
-            {
-                Live.Add(component);
-            }
+            Live.Add(component);
             return component;
         }
 
@@ -93,11 +81,11 @@ namespace UnityEngine
 
         internal void Remove(Component component) => _components.Remove(component);
 
-        internal override void OnDestroy()
+        internal override void MarkDestroyed()
         {
-            base.OnDestroy();
-            foreach (var child in transform.Children.ToList()) child.gameObject.OnDestroy();
-            foreach (var component in _components.ToList()) component.OnDestroy();
+            base.MarkDestroyed();
+            foreach (var child in transform.Children.ToList()) child.gameObject.MarkDestroyed();
+            foreach (var component in _components.ToList()) component.MarkDestroyed();
         }
     }
 
@@ -111,14 +99,11 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        internal override void OnDestroy()
+        internal override void MarkDestroyed()
         {
-            base.OnDestroy();
+            base.MarkDestroyed();
             gameObject.Remove(this);
-            lock (Live)
-            {
-                Live.Remove(this);
-            }
+            Live.Remove(this);
         }
     }
 
