@@ -1,4 +1,4 @@
-// Stand-in for the Classic Islands Brown Pearl mod: a plug-in that binds the settings the map reads (the ship's patrol area, and whether it is on).
+// Stand-in for the Brown Pearl easter-egg mod: a plug-in that binds the settings the map reads (the ship's patrol area, and whether it is on).
 using BepInEx;
 
 namespace BrownPearlMod

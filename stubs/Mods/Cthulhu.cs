@@ -1,4 +1,4 @@
-// Stand-in for the Classic Islands Cthulhu mod: a plug-in that binds the settings the map reads (where Cthulhu is, and whether it is on).
+// Stand-in for the Cthulhu easter-egg mod: a plug-in that binds the settings the map reads (where Cthulhu is, and whether it is on).
 using BepInEx;
 
 namespace CthulhuMod
