@@ -118,9 +118,9 @@ namespace FlightMap
         /// The Air Traffic mod's traffic, read by reflection so the plug-in does not depend on the
         /// mod. Empty when the mod is not loaded or reading it has failed.
         /// </summary>
-        private static List<(string name, string kind, Vector3 position, float heading, bool parked, UnityEngine.Object craft)> ReadAirTraffic()
+        private static IEnumerable<(string name, string kind, Vector3 position, float heading, bool parked, UnityEngine.Object craft)> ReadAirTraffic()
         {
-            var none = new List<(string, string, Vector3, float, bool, UnityEngine.Object)>();
+            var none = Enumerable.Empty<(string, string, Vector3, float, bool, UnityEngine.Object)>();
             if (_airTrafficFailed || !Chainloader.PluginInfos.TryGetValue(AirTrafficGuid, out var info) || info?.Instance == null)
                 return none;
             try
