@@ -42,7 +42,8 @@ namespace FlightMap.Tests
 
         private static Route Route => Plugin.CurrentRoute;
 
-        /// <summary>Puts the craft at path distance s of the route, flying along it at 90 m/s height above the profile.</summary>
+        /// <summary>Puts the craft at path distance s of the route, flying along it at 90 m/s, right metres to its right
+        /// and above metres over its profile, and runs a frame.</summary>
         private string FlyTo(float s, float right = 0f, float above = 0f)
         {
             Vector2 p = Route.Path.PositionAt(s);
@@ -131,7 +132,7 @@ namespace FlightMap.Tests
         public void Minimap()
         {
             Flight("frames");
-            // Top right, with the craft's heading and altitude.
+            // Top right (a 260 px square 16 px in from the edges of the 1920 x 1080 screen), with the craft's heading and altitude.
             Assert.Contains("\"HDG 045°  ALT 800 m\" at 1785,258", Run("show labels"));
             Assert.DoesNotContain("HDG", Run("key End", "show labels"));
             Run("key End", "key PageUp");
@@ -322,11 +323,10 @@ namespace FlightMap.Tests
         [Fact]
         public void ModMenu()
         {
-            Flight("other ai -8500 -6500 900 90");
-            Assert.True(FramesUntil(() => MapImage.Chunks.Count > 0, 1000));
-            Run("key Home");
+            Flight("other ai -8500 -6500 900 90", "frames", "key Home");
             Click("Bravo Airfield 36");
-            Run("key Home", "autopilot", "frames");
+            Run("key Home", "autopilot");
+            Assert.True(FramesUntil(() => MapImage.Chunks.Count > 0, 1000));
             string rows = Run("show menu");
             Assert.Contains("Route: Bravo Airfield 36, next Top of descent", rows);
             Assert.Contains("Planned: cruise 800 m at 90 m/s, turns 1.8 km radius", rows);
