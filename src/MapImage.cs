@@ -232,7 +232,9 @@ internal static class MapImage
         // Raised first so a save already queued on the thread pool finds the epoch changed and
         // writes nothing.
         Interlocked.Increment(ref _cacheEpoch);
-        var dir = _cacheDir;
+        // Before a flight's first map update has set the directory, the plug-in's whole cache
+        // folder goes, the folder Initialize builds it in.
+        var dir = _cacheDir ?? Path.Combine(Paths.CachePath, "FlightMap");
         // With the directory null, the save inside Clear returns at once instead of writing into
         // the directory about to be deleted.
         _cacheDir = null;

@@ -197,9 +197,12 @@ namespace FlightMap
                 Gravy.Shared.StartLocations.ForMap(mapId, Plugin.Log.LogWarning);
 
             // Recorded before the empty check, so a map with no start locations is not reported as
-            // changed on every check.
+            // changed on every check. The lists are emptied so such a map keeps no earlier map's
+            // runways.
             _registeredCount = Gravy.Shared.StartLocations.RegisteredCount(mapId);
             _loadedMapId = mapId;
+            Airports = new List<Airport>();
+            AllEnds = new List<RunwayEnd>();
 
             if (locations.Count == 0)
             {

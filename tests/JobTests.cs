@@ -98,6 +98,11 @@ namespace FlightMap.Tests
 
             Run("start \"Bravo Airfield 36\" 3000 800 100 0");
             Assert.True(FramesUntil(() => FlightMap.Runways.AllEnds.Any(e => e.Label == "Bravo Airfield 36"), 260));
+
+            // A map whose start locations name no runway keeps none of the last map's.
+            Run("leave", "frames", "map EmptyMap", "start \"Sierra Hangar\" 3000 3000 10 0", "enter", "frames 200");
+            Assert.Empty(FlightMap.Runways.AllEnds);
+            Assert.DoesNotContain("Alpha", Run("key Home", "frames 2", "show labels"));
         }
 
         [Fact]
@@ -323,7 +328,14 @@ namespace FlightMap.Tests
         [Fact]
         public void ModMenu()
         {
-            Flight("other ai -8500 -6500 900 90", "frames", "key Home");
+            // Pressed before the first flight's first frame, the action still deletes the saved map.
+            string cache = Path.Combine(Paths.CachePath, "FlightMap", "DefaultMap_12m");
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "0_0.bin"), "");
+            Flight("menu \"Clear Saved Map\"");
+            Assert.False(Directory.Exists(cache));
+
+            Run("other ai -8500 -6500 900 90", "frames", "key Home");
             Click("Bravo Airfield 36");
             Run("key Home", "autopilot");
             Assert.True(FramesUntil(() => MapImage.Chunks.Count > 0, 1000));
