@@ -82,8 +82,6 @@ namespace FlightMap
 
             foreach (var t in ReadAirTraffic())
             {
-                // The mod's contact stands in for its real craft's own contact, so it is not drawn twice.
-                if (t.craft != null) Contacts.RemoveAll(c => c.Craft == t.craft);
                 var kind = t.kind switch
                 {
                     "airliner" or "overflight" or "bizjet" or "turboprop" => TrafficKind.Airliner,
@@ -92,6 +90,10 @@ namespace FlightMap
                     "helicopter" => TrafficKind.Helicopter,
                     _ => (TrafficKind?)null,
                 };
+                // An unknown kind leaves its real craft's own contact alone. Otherwise the mod's contact
+                // stands in for it, so it is not drawn twice, and a filter that hides the kind hides both.
+                if (kind == null) continue;
+                if (t.craft != null) Contacts.RemoveAll(c => c.Craft == t.craft);
                 bool shown = kind == TrafficKind.Airliner ? Plugin.ShowAirliners.Value
                     : kind == TrafficKind.Helicopter ? Plugin.ShowHelicopters.Value
                     : kind != null && Plugin.ShowSmallAircraft.Value;

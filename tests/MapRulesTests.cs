@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using AirTrafficMod;
 using BepInEx.Logging;
 using Gravy.Shared;
 using UnityEngine;
@@ -98,6 +100,25 @@ namespace FlightMap.Tests
             Assert.Equal(2, lines.Length);
             Assert.Contains("Map failed: System.Exception: boom", lines[0]);
             Assert.Contains("Map failed: System.Exception: bang", lines[1]);
+        }
+    }
+
+    public class TrafficRulesTests : HostTest
+    {
+        [Fact]
+        public void AirTrafficEntry_StandsInForItsCraftOnlyWhenItsKindIsKnown()
+        {
+            Run("craft -9000 -7000 800 45 90", "other ai -9000 -5000 900 0", "mod airtraffic", "load", "frames");
+            var craft = Traffic.Contacts.Single().Craft;
+            var at = Geo.ToFrame(new Vector3(-9000f, 900f, -5000f));
+
+            AirTrafficPlugin.Traffic.Add(("Glider", "glider", at, 0f, false, craft));
+            Run("frames");
+            Assert.Equal("ai craft", Traffic.Contacts.Single().Name);
+
+            AirTrafficPlugin.Traffic[0] = ("Jet", "airliner", at, 0f, false, craft);
+            Run("frames");
+            Assert.Equal("Jet", Traffic.Contacts.Single().Name);
         }
     }
 }
