@@ -12,7 +12,8 @@
 //   traffic KIND NAME X Z Y HDG [parked]      Air Traffic mod traffic (airliner, light, balloon, helicopter...)
 //   mod cthulhu|brownpearl|airtraffic   a stand-in mod that load loads too (set its settings after load)
 //   net single|client|host              single player, or a multiplayer client or host
-//   screen W H [UISCALE]                screen size (1920 1080) and the game's UI scale (1)
+//   screen W H [UISCALE [LEFT TOP RIGHT BOTTOM]]   screen size (1920 1080), the game's UI scale (1) and its
+//                                       screen-edge margins in UI pixels (none)
 //   load                                loads the plug-ins (a config file already in the root is used as it is)
 //   frames [N]                          runs N frames (1) of 0.02 s
 //   key KEY                             a frame with KEY pressed (Home, End, PageUp, PageDown, Escape...)
@@ -167,6 +168,7 @@ namespace Example
                     Screen.width = (int)F(1);
                     Screen.height = (int)F(2);
                     if (t.Length > 3) UserInterfaceScaleScript.UserInterfaceScale = F(3);
+                    if (t.Length > 7) UserInterfaceScaleScript.Margins = new RectOffset((int)F(4), (int)F(6), (int)F(5), (int)F(7));
                     break;
                 case "load": Load(); break;
                 case "frames":
