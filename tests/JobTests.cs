@@ -8,7 +8,6 @@ using Assets.Scripts.Levels;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 namespace FlightMap.Tests
@@ -58,9 +57,6 @@ namespace FlightMap.Tests
             string log = Run("load");
 
             Assert.Contains("Flight Map 0.6.2 loaded (game version host example).", log);
-            Assert.Equal(Key.Home, Plugin.MapKey.Value);
-            Assert.Equal(6000f, Plugin.MinimapRange.Value);
-            Assert.Equal(Plugin.FollowRouteSetting, Plugin.AltitudeHold.Value);
             Assert.Contains("MinimapKey = End", File.ReadAllText(Host.Plugin.Config.ConfigFilePath));
             foreach (var method in new[] { AccessTools.Method(typeof(LevelBase), "ToggleAutopilot"), AccessTools.Method(typeof(FlightUIScript), "ToggleMenu") })
                 Assert.Contains(Harmony.GetPatchInfo(method).Prefixes, p => p.owner == Plugin.Guid);

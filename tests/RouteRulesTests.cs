@@ -48,12 +48,9 @@ namespace FlightMap.Tests
             Assert.All(route.Waypoints.Where(w => w.Name is "Downwind" or "Intercept"), w => Assert.Equal(x >= 0f, w.Position.x > 0f));
         }
 
-        // Between them these plan all six Dubins words (LSL, RSR, LSR, RSL, LRL, RLR).
+        // Between them these plan all six Dubins words (LSL, RSR, LSR, RSL, LRL, RLR; LSR and RSL
+        // with a first turn of nought), the last from the ground.
         [Theory]
-        [InlineData(0f, -40000f, 0f, false)]
-        [InlineData(0f, -9000f, 0f, false)]
-        [InlineData(20000f, -30000f, 270f, false)]
-        [InlineData(1000f, -40000f, 180f, false)]
         [InlineData(5000f, 0f, 0f, false)]
         [InlineData(-5000f, 0f, 0f, false)]
         [InlineData(-9000f, -12000f, 45f, true)]

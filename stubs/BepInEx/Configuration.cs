@@ -204,12 +204,10 @@ namespace BepInEx.Configuration
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
@@ -218,10 +216,7 @@ namespace BepInEx.Configuration
     {
         protected AcceptableValueBase(Type valueType)
         {
-            ValueType = valueType;
         }
-
-        public Type ValueType { get; }
 
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();

@@ -30,7 +30,6 @@ namespace Assets.Scripts.Flight.AI
     public partial class AiControlledAircraftScript : MonoBehaviour
     {
         private bool _inputOverrideEnabled;
-        private Func<Vector3> _target;
 
         public bool InputOverrideEnabled
         {
@@ -48,12 +47,13 @@ namespace Assets.Scripts.Flight.AI
         public IAiControlSystem ControlSystem { get; internal set; }
         public Rigidbody AiRigidbody => GetComponent<Rigidbody>();
         public AircraftScript AiAircraftScript => GetComponent<AircraftScript>();
-        /// <summary>The frame-space point the AI flies to, null before SetTarget.</summary>
-        public Vector3? Target => _target?.Invoke();
+        public void SetTarget(Vector3 target, bool followTarget)
+        {
+        }
 
-        public void SetTarget(Vector3 target, bool followTarget) => _target = () => target;
-
-        public void SetTarget(Func<Vector3> target, bool followTarget) => _target = target;
+        public void SetTarget(Func<Vector3> target, bool followTarget)
+        {
+        }
     }
 }
 

@@ -78,9 +78,10 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        /// <summary>Turns GUI.matrix by angle degrees (clockwise on screen) about pivot.</summary>
-        public static void RotateAroundPivot(float angle, Vector2 pivot) =>
-            GUI.matrix = Matrix4x4.RotateZ(angle, pivot) * GUI.matrix;
+        /// <summary>Would turn GUI.matrix; nothing reads the turned matrix, so it does nothing.</summary>
+        public static void RotateAroundPivot(float angle, Vector2 pivot)
+        {
+        }
     }
 
     public sealed class GUILayoutOption

@@ -316,38 +316,9 @@ namespace UnityEngine
         public int bottom { get; set; }
     }
 
-    /// <summary>Only what GUI.matrix needs: identity, products, and the turn GUIUtility.RotateAroundPivot applies.</summary>
+    /// <summary>Only what GUI.matrix needs: its identity. Nothing reads a matrix.</summary>
     public struct Matrix4x4
     {
-        private readonly float[] _m; // row-major; null is the zero matrix
-
-        private Matrix4x4(float[] m) => _m = m;
-
-        internal float this[int row, int column] => _m == null ? 0f : _m[row * 4 + column];
-
-        public static Matrix4x4 identity => new Matrix4x4(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-        {
-            var m = new float[16];
-            for (var r = 0; r < 4; r++)
-                for (var c = 0; c < 4; c++)
-                    for (var k = 0; k < 4; k++)
-                        m[r * 4 + c] += a[r, k] * b[k, c];
-            return new Matrix4x4(m);
-        }
-
-        /// <summary>Rotation by degrees about the z axis through pivot.</summary>
-        internal static Matrix4x4 RotateZ(float degrees, Vector2 pivot)
-        {
-            float cos = Mathf.Cos(degrees * Mathf.Deg2Rad), sin = Mathf.Sin(degrees * Mathf.Deg2Rad);
-            return new Matrix4x4(new[]
-            {
-                cos, -sin, 0, pivot.x - cos * pivot.x + sin * pivot.y,
-                sin, cos, 0, pivot.y - sin * pivot.x - cos * pivot.y,
-                0, 0, 1, 0,
-                0, 0, 0, 1,
-            });
-        }
+        public static Matrix4x4 identity => default;
     }
 }

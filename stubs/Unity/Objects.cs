@@ -76,15 +76,13 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive) =>
-            _components.OfType<T>().Concat(transform.Children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _components.OfType<T>().ToArray();
 
         internal void Remove(Component component) => _components.Remove(component);
 
         internal override void MarkDestroyed()
         {
             base.MarkDestroyed();
-            foreach (var child in transform.Children.ToList()) child.gameObject.MarkDestroyed();
             foreach (var component in _components.ToList()) component.MarkDestroyed();
         }
     }
@@ -115,13 +113,9 @@ namespace UnityEngine
     {
     }
 
-    /// <summary>Position and rotation are kept in world space; the parent only forms the hierarchy.</summary>
+    /// <summary>Position and rotation are kept in world space.</summary>
     public class Transform : Component
     {
-        private Transform _parent;
-
-        internal readonly List<Transform> Children = new List<Transform>();
-
         public Vector3 position { get; set; }
 
         public Quaternion rotation { get; set; } = Quaternion.identity;
@@ -131,17 +125,6 @@ namespace UnityEngine
         public Vector3 right => rotation * new Vector3(1f, 0f, 0f);
 
         public Vector3 up => rotation * new Vector3(0f, 1f, 0f);
-
-        public Transform parent
-        {
-            get => _parent;
-            set
-            {
-                _parent?.Children.Remove(this);
-                _parent = value;
-                _parent?.Children.Add(this);
-            }
-        }
     }
 
     public class Rigidbody : Component
