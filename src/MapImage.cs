@@ -33,6 +33,10 @@ internal static class MapImage
 
     private static bool _initialized;
     private static string _cacheDir;
+
+    /// <summary>The plug-in's cache folder, which holds each map's directory.</summary>
+    private static string CacheRoot => Path.Combine(Paths.CachePath, "FlightMap");
+
     private static int _sceneGeneration;
     private static int _styleGeneration;
     private static bool _styleSet;
@@ -233,8 +237,8 @@ internal static class MapImage
         // writes nothing.
         Interlocked.Increment(ref _cacheEpoch);
         // Before a flight's first map update has set the directory, the plug-in's whole cache
-        // folder goes, the folder Initialize builds it in.
-        var dir = _cacheDir ?? Path.Combine(Paths.CachePath, "FlightMap");
+        // folder goes.
+        var dir = _cacheDir ?? CacheRoot;
         // With the directory null, the save inside Clear returns at once instead of writing into
         // the directory about to be deleted.
         _cacheDir = null;
@@ -314,7 +318,7 @@ internal static class MapImage
         foreach (var c in Path.GetInvalidFileNameChars()) map = map.Replace(c, '_');
         // One directory per map and pixel size, so squares of different sizes never mix; the file
         // header checks the size again.
-        _cacheDir = Path.Combine(Paths.CachePath, "FlightMap", $"{map}_{MetresPerPixel:0.#}m");
+        _cacheDir = Path.Combine(CacheRoot, $"{map}_{MetresPerPixel:0.#}m");
 
         // Hundreds of saved squares are hundreds of file reads; none of that may cost a frame.
         // The first frames sample readable terrain; the cached squares appear once read.

@@ -96,7 +96,7 @@ namespace FlightMap
                 if (t.craft != null) Contacts.RemoveAll(c => c.Craft == t.craft);
                 bool shown = kind == TrafficKind.Airliner ? Plugin.ShowAirliners.Value
                     : kind == TrafficKind.Helicopter ? Plugin.ShowHelicopters.Value
-                    : kind != null && Plugin.ShowSmallAircraft.Value;
+                    : Plugin.ShowSmallAircraft.Value;
                 if (!shown || (t.parked && !Plugin.ShowParked.Value)) continue;
                 Contacts.Add(new TrafficContact
                 {
