@@ -49,6 +49,8 @@ internal static class MapImage
     private static float _nextWorkerLog;
     private static bool _cacheLoaded;
     private static volatile CacheLoadResult _cacheResult;
+    /// <summary>Held by a background cache load from its generation check to its hand-over, and by Clear while it raises the generation.</summary>
+    private static readonly object CacheResultLock = new();
     private static float[,] _rowBuffer;
     private static bool _interpolatedChecked;
     private static bool _interpolatedFailed;
@@ -226,8 +228,9 @@ internal static class MapImage
         _cacheLoaded = false; _cacheResult = null;
         _styleSet = false;
         // Shading requests and finished bakes from before this point carry the old generation and
-        // are discarded by the worker and UploadSome.
-        Interlocked.Increment(ref _sceneGeneration);
+        // are discarded by the worker and UploadSome. A background cache load hands over its result
+        // before this, and is emptied here, or after it, and is dropped.
+        lock (CacheResultLock) { Interlocked.Increment(ref _sceneGeneration); _cacheResult = null; }
     }
 
     /// <summary>Delete everything on disk.</summary>
@@ -330,7 +333,8 @@ internal static class MapImage
             var result = LoadCacheFiles(dir, mpp);
             // Clear raises the scene generation; a load finished for an earlier scene is dropped
             // and Initialize starts a new one.
-            if (generation == _sceneGeneration) _cacheResult = result;
+            lock (CacheResultLock)
+                if (generation == _sceneGeneration) _cacheResult = result;
         });
     }
 
