@@ -108,7 +108,7 @@ namespace FlightMap
         {
             Request = request;
             Runway = request.Destination;
-            PlannedSpeed = Mathf.Max(request.Speed, InterceptAngle);
+            PlannedSpeed = Mathf.Max(request.Speed, 30f);
             BankDegrees = Mathf.Clamp(request.BankDegrees, 5f, 60f);
             float speed = PlannedSpeed;
             float radius = TurnRadius = TurnRadiusFor(speed, BankDegrees);
@@ -121,16 +121,16 @@ namespace FlightMap
             ClimbGradient = VerticalHold.ProfileClimbVs(speed) / speed;
             // The descent is the 3° slope unless that would exceed 8 m/s vertical. Example: 100
             // m/s gives min(0.052, 0.08) = 0.052; 200 m/s gives 0.04.
-            DescentGradient = Mathf.Min(Mathf.Tan(angle), 8f / speed);
+            DescentGradient = Mathf.Min(Mathf.Tan(angle), MaxDescentRate / speed);
 
             Vector3 runwayDirection = Runway.Direction;
             Vector3 runwayRight = Geo.Right(runwayDirection);
             var runwayHeading = Runway.HeadingDegrees;
 
-            Vector3 pt = Runway.Threshold + runwayDirection * AimPointDistance;
-            Vector3 fixPoint = pt - runwayDirection * FinalLength;
+            Vector3 aimPoint = Runway.Threshold + runwayDirection * AimPointDistance;
+            Vector3 fixPoint = aimPoint - runwayDirection * FinalLength;
             // Example: a 6000 m final puts the fix about 314 m above the aim point.
-            var fafAltitude = pt.y + Mathf.Tan(angle) * FinalLength;
+            var fafAltitude = aimPoint.y + Mathf.Tan(angle) * FinalLength;
             var interceptDistance = Mathf.Max(2000f, 15f * speed);
             Vector3 intersect = fixPoint - runwayDirection * interceptDistance;
             // Tangent length of the 30° intercept turn, r·tan(30°/2).
@@ -167,13 +167,13 @@ namespace FlightMap
             Vector3 runwayEntry = new Vector3(positionXZ.x, 0f, positionXZ.y);
             // Which side of the final course the entry lies on; the downwind and intercept legs
             // are placed on that side.
-            var side1 = Vector3.Dot(Geo.Flat(runwayEntry - intersect), runwayRight) >= 0f ? 1f : -1f;
+            var side = Vector3.Dot(Geo.Flat(runwayEntry - intersect), runwayRight) >= 0f ? 1f : -1f;
             Vector3 base1Start = intersect - runwayDirection * base1Length;
-            var interceptHeading = Geo.NormalizeHeading(runwayHeading - side1 * InterceptAngle);
+            var interceptHeading = Geo.NormalizeHeading(runwayHeading - side * InterceptAngle);
             Vector3 offsetTarget = base1Start - Geo.HeadingToVector(interceptHeading) * base1Distance;
             var interceptAtX = Geo.VectorToHeading(Geo.Flat(intersect - runwayEntry));
             float entryAlongRunway = Vector3.Dot(Geo.Flat(runwayEntry - intersect), runwayDirection);
-            float entryAhead = Vector3.Dot(Geo.Flat(runwayEntry - pt), runwayDirection);
+            float entryAhead = Vector3.Dot(Geo.Flat(runwayEntry - aimPoint), runwayDirection);
             // Straight-in needs all three: the entry is well before the intercept point along the
             // runway axis, the bearing to it is within 20° of the runway heading, and the current
             // heading is within 100°.
@@ -185,12 +185,12 @@ namespace FlightMap
             }
             else
             {
-                float awayFromRunway = base1Distance * Mathf.Sin(30f * Mathf.Deg2Rad) + 2.2f * radius;
+                float awayFromRunway = base1Distance * Mathf.Sin(InterceptAngle * Mathf.Deg2Rad) + 2.2f * radius;
                 // An entry that is not well behind the aim point needs a downwind leg to come
                 // around.
                 if (entryAhead > -0.3f * FinalLength)
                 {
-                    Add("Downwind", pt + side1 * runwayRight * awayFromRunway, runwayHeading + 180f);
+                    Add("Downwind", aimPoint + side * runwayRight * awayFromRunway, runwayHeading + 180f);
                     ApproachKind = "downwind";
                 }
                 else
@@ -203,7 +203,7 @@ namespace FlightMap
 
             Add("Intermediate fix", intersect, runwayHeading);
             Add("Final fix", fixPoint, runwayHeading);
-            Add("Touchdown", pt, runwayHeading);
+            Add("Touchdown", aimPoint, runwayHeading);
 
             // Touchdown is excluded here and joined by the straight final segment below.
             for (int i = request.OnGround ? 1 : 0; i < Waypoints.Count - 1; i++)
@@ -217,7 +217,7 @@ namespace FlightMap
 
             // From here on, ProfileAltitude follows the glide slope.
             FinalStart = Path.Length;
-            Path.AddLine(positionXZ, XZ(pt));
+            Path.AddLine(positionXZ, XZ(aimPoint));
             AimPoint.PathDistance = Path.Length;
 
             // The descent ends at the intercept waypoint. A straight-in approach has no intercept,
@@ -233,7 +233,7 @@ namespace FlightMap
 
             // The last two waypoints take glide-slope heights. All others take profile heights,
             // which depend on CruiseAltitude from PlanProfile.
-            AimPoint.Position.y = pt.y;
+            AimPoint.Position.y = aimPoint.y;
             FinalFix.Position.y = fafAltitude;
             for (int i = 0; i < Waypoints.Count - 2; i++)
                 Waypoints[i].Position.y = ProfileAltitude(Waypoints[i].PathDistance);
@@ -280,9 +280,9 @@ namespace FlightMap
                 }
             }
             CruiseAltitude = cruise;
-            if (start < cruise - InterceptAngle)
+            if (start < cruise - 30f)
                 TopOfClimb = _climbFrom + (cruise - start) / climb;
-            if (cruise > fafAltitude + InterceptAngle)
+            if (cruise > fafAltitude + 30f)
                 TopOfDescent = DescentEnd - (cruise - fafAltitude) / descent;
             // Descent never starts before the climb has ended.
             if (TopOfClimb > 0f && TopOfDescent > 0f && TopOfDescent < TopOfClimb)
@@ -297,13 +297,13 @@ namespace FlightMap
         {
             // Searches only a window around the last progress (300 m back, 3 km ahead) so another
             // part of the path is not picked; on the ground it searches from 0.
-            Progress = Path.Closest(XZ(craftPosition), onGround ? 0f : Progress - AimPointDistance, Progress + 3000f);
+            Progress = Path.Closest(XZ(craftPosition), onGround ? 0f : Progress - 300f, Progress + 3000f);
             // Several waypoints can be passed in one update.
             while (!Complete)
             {
                 // A waypoint counts as passed slightly before it is reached; the touchdown point
                 // counts 150 m early.
-                float adv = OnFinal ? 150f : InterceptAngle;
+                float adv = OnFinal ? 150f : 30f;
                 if (Progress >= Next.PathDistance - adv) NextIndex++;
                 else break;
             }
@@ -317,12 +317,10 @@ namespace FlightMap
         public float ProfileAltitude(float s)
         {
             if (s >= FinalStart) return GlideSlopeAltitudeAlong(s);
-            float a = StartAltitude;
-            float climb = CruiseAltitude;
             // The profile climbs from _climbFrom when starting below cruise and descends from s =
             // 0 when starting above it. Taking the lower of this and the descent line keeps the
             // profile from going above the descent path.
-            float top = a <= climb ? Mathf.Min(a + ClimbGradient * Mathf.Max(0f, s - _climbFrom), climb) : Mathf.Max(a - DescentGradient * s, climb);
+            float top = StartAltitude <= CruiseAltitude ? Mathf.Min(StartAltitude + ClimbGradient * Mathf.Max(0f, s - _climbFrom), CruiseAltitude) : Mathf.Max(StartAltitude - DescentGradient * s, CruiseAltitude);
             return Mathf.Min(top, DescentLineAt(s));
         }
 
@@ -421,7 +419,7 @@ namespace FlightMap
             // Each timer accumulates while its condition holds and resets to zero as soon as the
             // condition fails.
             _offTrack = offTrack > OffTrackLimit(route) ? _offTrack + dt : 0f;
-            _headingAway = awayFromTrack > 70f && offTrack > 300f && speed > MinInterval ? _headingAway + dt : 0f;
+            _headingAway = awayFromTrack > 70f && offTrack > 300f && speed > 20f ? _headingAway + dt : 0f;
             _fast = speed > route.PlannedSpeed * 1.2f ? _fast + dt : 0f;
             bool climbing = route.TopOfClimb > 0f && route.Progress < route.TopOfClimb;
             _low = climbing && verticalSpeed > 1f && position.y < route.ProfileAltitude(route.Progress) - 400f ? _low + dt : 0f;
@@ -490,7 +488,7 @@ namespace FlightMap
             float pilot = RouteAutopilot.PilotPitchInput();
             try
             {
-                if (Mathf.Abs(pilot) > 0.08f) RouteAutopilot.NotePilotPitch();
+                if (Mathf.Abs(pilot) > RouteAutopilot.PilotPitchDeadzone) RouteAutopilot.NotePilotPitch();
                 // Pilot input is added on top of the autopilot's pitch hold.
                 float pitch = pilot + RouteAutopilot.HoldPitch;
                 LastPitch = float.IsNaN(pitch) ? Mathf.Clamp(pilot, -1f, 1f) : Mathf.Clamp(pitch, -1f, 1f);
