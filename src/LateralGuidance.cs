@@ -66,7 +66,6 @@ namespace FlightMap
             // heading.
             if (progress >= path.Length)
             {
-                // past the end: measure against the endpoint along the final heading
                 var endPoint = path.PositionAt(path.Length);
                 cross = Vector2.Dot(position - endPoint, TrackPath.RightOf(TrackPath.Dir(heading)));
             }

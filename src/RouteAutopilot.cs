@@ -11,7 +11,6 @@ using Assets.Scripts.Flight.AI.ControlSystems;
 using Assets.Scripts.Flight.UI;
 using Assets.Scripts.Input;
 using Assets.Scripts.Levels;
-using Assets.Scripts.Missions;
 using UnityEngine;
 
 namespace FlightMap
@@ -68,7 +67,7 @@ namespace FlightMap
         public static bool HoldingAltitude => Mode == AutopilotMode.Route && Plugin.HoldLevel;
         public static bool FollowingRoute => Mode == AutopilotMode.Route && Plugin.FollowRoute; // the flyable profile for the route (climb, cruise, descend) or the pilot's own altitude
         public static bool ClimbingForTerrain => Time.time - _terrainAt < 3f; // recent terrain climb
-        public static Vector3? CraftPosition => Active && _aircraft != null && _aircraft.MainCockpit != null ? _aircraft.GlobalPosition : (Vector3?)null;
+        public static Vector3? CraftPosition => Active && _aircraft != null && _aircraft.MainCockpit != null ? _aircraft.GlobalPosition : null;
 
         public static bool PilotPitching => Time.time - _pilotPitchAt < 0.75f; // the pilot is flying pitch right now
 
@@ -87,7 +86,6 @@ namespace FlightMap
         private static readonly Func<float?> GearDownOverride = () => 1f;
 
         /// <summary>Clears the autopilot state and turns it off.</summary>
-
         public static void Reset()
         {
             Mode = AutopilotMode.Off;
@@ -246,7 +244,6 @@ namespace FlightMap
         }
 
         /// <summary>Hand flying back: restore the hijacked controls, pass a message if given.</summary>
-
         public static void Disengage(string reason, string message)
         {
             AiControlledAircraftScript ai = _ai;
@@ -449,7 +446,7 @@ namespace FlightMap
             float offGlide = position.y - _route.GlideSlopeAltitudeAt(position);
             // Below 300 m above ground, drifting off the centreline, or being more than 40 m below
             // or 120 m above the glide slope, ends the approach.
-            if (agl < 300f && (offCentre > Mathf.Max(60f, toAim * PilotPitchDeadzone) || offGlide < -40f || offGlide > 120f))
+            if (agl < 300f && (offCentre > Mathf.Max(60f, toAim * 0.08f) || offGlide < -40f || offGlide > 120f))
             {
                 Disengage($"unstable approach ({offCentre:F0} m off centreline, {offGlide:F0} m from glide slope)", "Autopilot: unstable approach. Your controls: go around.");
                 return true;
@@ -599,7 +596,7 @@ namespace FlightMap
                 float glide = _route.GlideSlopeAltitudeAt(position);
                 // Sink rate that holds a fixed descent angle at the current ground speed; zero
                 // once past the aim point.
-                float glideVs = _route.DistanceToAimPoint(position) > 0f ? -Mathf.Tan(0.05235988f) * Geo.Flat(aircraft.Velocity).magnitude : 0f;
+                float glideVs = _route.DistanceToAimPoint(position) > 0f ? -Mathf.Tan(Route.GlideSlopeDegrees * Mathf.Deg2Rad) * Geo.Flat(aircraft.Velocity).magnitude : 0f;
                 output = Vertical.Update(dt, position.y, speed, eas, vs, pitchRate, StallGuard, pilot, VerticalTask.Track, glide, glideVs, turnLoad);
                 _verticalTask = pilot ? "pilot" : "glide";
             }
@@ -693,7 +690,7 @@ namespace FlightMap
             // The lead walks toward the wanted altitude at the climb or descent rate, but is kept
             // within 150 m of the craft so it cannot run far ahead when the craft lags. Example:
             // lead 2000, wanted 3000, climb 10 m/s, dt 0.02 gives 2000.2 if the craft is at 1900.
-            float lead = Mathf.Clamp(Mathf.MoveTowards(_vnav, wanted, (wanted > _vnav ? climbVs : descentVs) * dt), pos.y - TerrainClearAgain, pos.y + TerrainClearAgain);
+            float lead = Mathf.Clamp(Mathf.MoveTowards(_vnav, wanted, (wanted > _vnav ? climbVs : descentVs) * dt), pos.y - 150f, pos.y + 150f);
             // The lead's rate of change is fed forward as the vertical speed to track, limited to
             // the profile's own climb and descent rates.
             float leadVs = Mathf.Clamp((lead - _vnav) / dt, -descentVs, climbVs);

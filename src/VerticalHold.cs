@@ -80,7 +80,7 @@ namespace FlightMap
             Integrator = 0f;
             Output = 0f;
             SaturatedFor = 0f;
-            Settling = Mathf.Abs(vs) > 5f;
+            Settling = Mathf.Abs(vs) > EngageSettleVs;
             _settleTime = 0f;
             JustCaptured = false;
         }
@@ -123,7 +123,7 @@ namespace FlightMap
         public static float ClimbVs(float speed)
         {
             // At speed 150 this gives 6 m/s, within the band of 4 to 10.
-            return Mathf.Clamp(speed * Kd, 4f, 10f);
+            return Mathf.Clamp(speed * 0.04f, 4f, 10f);
         }
 
         // The filtered vertical speed and acceleration: the acceleration is the
@@ -155,7 +155,7 @@ namespace FlightMap
             SaturatedFor = 0f;
             Settling = true;
             _settleTime = 0f;
-            float ff = Mathf.Clamp(Scale * TurnPull * turnLoad, -0.5f, 0.5f);
+            float ff = Mathf.Clamp(Scale * TurnPull * turnLoad, -Authority, Authority);
             // Only nose-up feed-forward is scaled by the stall guard.
             if (ff > 0f) ff *= stallGuard;
             // At 0.5 per second, a full swing from -0.5 to 0.5 takes 2 s.
@@ -256,7 +256,7 @@ namespace FlightMap
             SaturatedFor = Mathf.Abs(Integrator) > 0.48f
                 ? SaturatedFor + dt : 0f;
             float comp = Mathf.Clamp(Integrator + proportional + scale * TurnPull * turnLoad,
-                -0.5f, 0.5f);
+                -Authority, Authority);
             // The guard is applied after the clamp, so it also cuts a full nose-up command.
             if (comp > 0f) comp *= stallGuard;
             Output = Mathf.MoveTowards(Output, comp, Slew * dt);
