@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Assets.Scripts.Flight;
@@ -98,7 +97,7 @@ namespace FlightMap
 
         private FlightSceneScript _scene;
         private bool _runwaysLoaded;
-        private float _nextImageAttempt;
+        private float _nextRunwayAttempt;
 
         // Full map view state.
         private bool _mapOpen;
@@ -328,7 +327,7 @@ namespace FlightMap
             // it.
             try { ReadCraftState(scene); }
             catch (Exception ex) { _hasCraft = _inAircraft = false; _craftGate.Report(ex); }
-            FocusPosition = _craftPos; // for HitSphereHover's click-distance check
+            FocusPosition = _craftPos; // the map shades the squares nearest it first
 
             TickRoute();
 
@@ -343,7 +342,7 @@ namespace FlightMap
                     // 0 while the full map is open. Otherwise 1.5 times the minimap range plus 200
                     // m: a 6000 m range gives 9200 m.
                     float radius = _mapOpen ? 0f : MinimapRange.Value * 1.5f + 200f;
-                    Traffic.Tick(scene, needs, _hasCraft ? (Vector3?)_craftPos : null, radius);
+                    Traffic.Tick(scene, needs, _hasCraft ? _craftPos : null, radius);
                 }
                 catch (Exception ex) { Traffic.Contacts.Clear(); _trafficGate.Report(ex); }
             }
@@ -382,11 +381,11 @@ namespace FlightMap
 
             if (!_runwaysLoaded)
             {
-                if (now >= _nextImageAttempt)
+                if (now >= _nextRunwayAttempt)
                 {
                     // The first six attempts come 2 s apart. The sixth brings the counter to 6 and
                     // sets the long wait, so after it the attempts come every 30 s.
-                    _nextImageAttempt = now + (++_runwayTries < 6 ? 2f : 30f);
+                    _nextRunwayAttempt = now + (++_runwayTries < 6 ? 2f : 30f);
                     _runwaysLoaded = Runways.TryLoad();
                     // Set on every attempt, so the first check for changed start locations comes 5
                     // s after the load that succeeds.
@@ -1228,10 +1227,9 @@ namespace FlightMap
         private string SpeedText()
         {
             if (PlannedSpeed.Value > 0f) return string.Format("{0:F0} m/s", PlannedSpeed.Value);
-            string source;
             // The auto label shows the setting-based speed, not the faster current speed a plan
             // made in the air may use.
-            float current = SettingSpeed(_onGround || !_inAircraft, out source);
+            float current = SettingSpeed(_onGround || !_inAircraft, out _);
             return string.Format("auto ({0:F0} m/s)", current);
         }
 
@@ -1294,7 +1292,7 @@ namespace FlightMap
             GUI.enabled = true;
             // Cycles MapStyle by number, which relies on its values running from 0 to n-1.
             if (GUILayout.Button("Style: " + Style.Value, GUILayout.Width(130f)))
-                Style.Value = (MapStyle)(((int)Style.Value + 1) % System.Enum.GetValues(typeof(MapStyle)).Length);
+                Style.Value = (MapStyle)(((int)Style.Value + 1) % Enum.GetValues(typeof(MapStyle)).Length);
             GUILayout.EndHorizontal();
             GUILayout.EndArea();
 
@@ -1342,7 +1340,7 @@ namespace FlightMap
         }
 
         /// <summary>Route status rows for the mod menu's status panel.</summary>
-        public static System.Func<System.Collections.Generic.IEnumerable<(string, string)>> GravyMenuStatus
+        public static Func<IEnumerable<(string, string)>> GravyMenuStatus
         {
             // Hands out a function, so each call enumerates fresh rows.
             get { return () => StatusRows(); }
@@ -1351,7 +1349,7 @@ namespace FlightMap
         /// <summary>
         /// An iterator: the rows are worked out when enumerated, not when this is called.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<(string, string)> StatusRows()
+        private static IEnumerable<(string, string)> StatusRows()
         {
             var route = CurrentRoute;
             yield return ("Route", route == null ? "none (click a runway on the map)" : route.Runway.Label + ", next " + (route.Next?.Name ?? "-"));
@@ -1364,11 +1362,11 @@ namespace FlightMap
         }
 
         /// <summary>Buttons for the mod menu: clear the saved map, reset the minimap position.</summary>
-        public static System.Collections.Generic.IEnumerable<(string, System.Action)> GravyMenuActions
+        public static IEnumerable<(string, Action)> GravyMenuActions
         {
             get
             {
-                return new (string, System.Action)[]
+                return new (string, Action)[]
                 {
                     ("Clear Saved Map", MapImage.ClearCache),
                     ("Reset Minimap Position", () => ResetMinimapPosition(save: true))
@@ -1404,7 +1402,7 @@ namespace FlightMap
             foreach (string line in lines) longest = Mathf.Max(longest, Draw.Measure(line).x);
             width = Mathf.Clamp(longest + 4f, 200f, width);
             float height = 0f;
-            for (int i = 0; i < lines.Count; i++) height += Mathf.Max(HandleHeight, Draw.WrappedHeight(lines[i], 13, width));
+            for (int i = 0; i < lines.Count; i++) height += Mathf.Max(18f, Draw.WrappedHeight(lines[i], 13, width));
 
             Draw.Rect(new Rect(at.x - 4f, at.y - 3f, width + 12f, height + 6f), new Color(0f, 0f, 0f, 0.6f));
             float top = at.y;
@@ -1536,7 +1534,7 @@ namespace FlightMap
             // Both angles floor the distance at 50 m, so they stay finite and steady near the
             // threshold. 20 m off the centreline reads 0.2° at 6 km, but 21.8° at 50 m or closer.
             float verticalAngle = Mathf.Atan2(slopeError, Mathf.Max(toGo, 50f)) * Mathf.Rad2Deg;
-            DrawPanel(mini, lines, new ValueTuple<float, float>(lateralAngle, verticalAngle));
+            DrawPanel(mini, lines, (lateralAngle, verticalAngle));
         }
 
         /// <summary>The altitude line of the guidance panel: your altitude against the route's planned profile.</summary>
@@ -1557,11 +1555,11 @@ namespace FlightMap
             }
             else if (route.Progress < route.DescentEnd)
             {
-                float line_ = route.DescentLineAt(route.Progress) - seaLevel;
+                float descentLine = route.DescentLineAt(route.Progress) - seaLevel;
                 // More than 100 m above the descent line gives a warning with the line's height
                 // now. Otherwise the text names the first waypoint at or past the end of the
                 // descent (1 m tolerance), or "the approach" if there is none.
-                line += altitude > line_ + 100f ? string.Format("  <color=#FFD15A>descend: {0:F0} m now</color>", line_)
+                line += altitude > descentLine + 100f ? string.Format("  <color=#FFD15A>descend: {0:F0} m now</color>", descentLine)
                     : string.Format("  descend to {0:F0} m by {1}", route.FinalFixAltitude - seaLevel,
                         route.Waypoints.Find(w => w.PathDistance >= route.DescentEnd - 1f)?.Name ?? "the approach");
             }
@@ -1603,13 +1601,12 @@ namespace FlightMap
 
             if (!ils.HasValue) return;
 
-            float s = size;
-            Rect ilsRect = new Rect(panel.center.x - s / 2f, panel.y + textHeight + 10f, s, s);
+            Rect ilsRect = new Rect(panel.center.x - size / 2f, panel.y + textHeight + 10f, size, size);
             Draw.Rect(ilsRect, new Color(0.05f, 0.05f, 0.05f, 0.8f));
             Draw.Frame(ilsRect, new Color(1f, 1f, 1f, 0.5f));
 
             // Two marks each way, at half and full scale.
-            float usable = s / 2f - 6f;
+            float usable = size / 2f - 6f;
             // With the 90 px box, usable is 39 px, so the marks sit 19.5 and 39 px each side of
             // the centre.
             for (int i = -2; i <= 2; i++)
