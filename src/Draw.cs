@@ -162,17 +162,17 @@ namespace FlightMap
             var nose = c + fwd * size;
             var wingL = c - fwd * size * 0.7f - left * size * 0.75f;
             var wingR = c - fwd * size * 0.7f + left * size * 0.75f;
-            var base_ = c - fwd * size * 0.25f;
+            var notch = c - fwd * size * 0.25f;
             var outline = new Color(0f, 0f, 0f, 0.85f);
 
             Line(wingL, nose, outline, 4f);
             Line(wingR, nose, outline, 4f);
-            Line(wingL, base_, outline, 4f);
-            Line(wingR, base_, outline, 4f);
+            Line(wingL, notch, outline, 4f);
+            Line(wingR, notch, outline, 4f);
             Line(wingL, nose, color, 2f);
             Line(wingR, nose, color, 2f);
-            Line(wingL, base_, color, 2f);
-            Line(wingR, base_, color, 2f);
+            Line(wingL, notch, color, 2f);
+            Line(wingR, notch, color, 2f);
         }
 
         /// <summary>A rotorcraft — a rotor disc with a heading line.</summary>
@@ -285,7 +285,7 @@ namespace FlightMap
         /// Rich-text colour tags override textColor, so the halo draws a copy with them stripped to
         /// stay uniformly dark.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex ColorTags =
+        private static readonly Regex ColorTags =
             new Regex("</?color[^>]*>", RegexOptions.Compiled);
         private static readonly Vector2[] HaloOffsets = {
             new Vector2(-1f, 0f), new Vector2(1f, 0f), new Vector2(0f, -1f), new Vector2(0f, 1f)
@@ -300,7 +300,7 @@ namespace FlightMap
 
         public static void Text(Vector2 position, string text, Color color, int fontSize = 13,
             TextAnchor anchor = TextAnchor.UpperLeft, Color? halo = null,
-            System.Nullable<Rect> bounds = null, float maxWidth = 0f)
+            Rect? bounds = null, float maxWidth = 0f)
         {
             var clip = bounds ?? ScreenBounds;
             // The text may never be wider than the clip, even without maxWidth.

@@ -1,5 +1,6 @@
 using System;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 using FishNet;
 
@@ -56,7 +57,7 @@ namespace FlightMap
             try
             {
                 // No game instance or no map counts as off-map, which clears both markers.
-                var onMap = global::Assets.Scripts.Game.Instance?.CurrentMap?.MapId == MapId;
+                var onMap = Assets.Scripts.Game.Instance?.CurrentMap?.MapId == MapId;
                 _cthulhu = onMap
                     ? Read(CthulhuGuid, "Cthulhu", null)
                     : default;
@@ -80,15 +81,15 @@ namespace FlightMap
                 return default;
             var cfg = info.Instance.Config;
             // The marker needs an existing, true "Enabled" entry plus both centre entries.
-            if (!cfg.TryGetEntry(section, "Enabled", out BepInEx.Configuration.ConfigEntry<bool> enabled)
+            if (!cfg.TryGetEntry(section, "Enabled", out ConfigEntry<bool> enabled)
                 || !enabled.Value)
                 return default;
-            if (!cfg.TryGetEntry(section, "CenterX", out BepInEx.Configuration.ConfigEntry<float> cx)
-                || !cfg.TryGetEntry(section, "CenterZ", out BepInEx.Configuration.ConfigEntry<float> cz))
+            if (!cfg.TryGetEntry(section, "CenterX", out ConfigEntry<float> cx)
+                || !cfg.TryGetEntry(section, "CenterZ", out ConfigEntry<float> cz))
                 return default;
             // Radius stays 0 without a radius key or when the entry is absent.
             float radius = 0f;
-            if (radiusKey != null && cfg.TryGetEntry(section, radiusKey, out BepInEx.Configuration.ConfigEntry<float> r))
+            if (radiusKey != null && cfg.TryGetEntry(section, radiusKey, out ConfigEntry<float> r))
                 radius = r.Value;
             // The settings' X and Z are the world's horizontal plane, stored as the map's x and y.
             return new Marker { Present = true, Center = new Vector2(cx.Value, cz.Value), Radius = radius };
@@ -142,7 +143,7 @@ namespace FlightMap
         }
 
         /// <summary>An outline colour that stands off the style's map background.</summary>
-        private static UnityEngine.Color OutlineFor(MapStyle style)
+        private static Color OutlineFor(MapStyle style)
             => style == MapStyle.Chart ? new Color(1f, 1f, 1f, 0.85f) : new Color(0f, 0f, 0f, 0.85f);
     }
 }
