@@ -7,9 +7,9 @@ namespace FlightMap
     {
         public int CX, CZ;
         /// <summary>
-        /// Every tile allocates 65536 heights, whether or not it has land.
+        /// Every tile allocates N * N heights, whether or not it has land.
         /// </summary>
-        public ushort[] Heights = new ushort[65536];
+        public ushort[] Heights = new ushort[MapImage.N * MapImage.N];
         public Texture2D Texture;
         public bool ShadeDirty;
         public bool DiskDirty;

@@ -562,7 +562,6 @@ internal static class MapImage
             // cache stay even without land.
             if (c.CreatedByJob == job.Id && !c.HasLand)
             {
-                // a square this tile created without any land in it: gone
                 RemoveChunk(c);
                 continue;
             }

@@ -212,8 +212,8 @@ namespace FlightMap
                     {
                         // The shared length is measured from the opposite's threshold to the new
                         // one.
-                        Measure(opposite, end.Threshold, out float variantAlong, out float variantAcross);
-                        Link(opposite, end, variantAlong);
+                        Measure(opposite, end.Threshold, out float along, out _);
+                        Link(opposite, end, along);
 
                         if (extra.Estimated)
                         {

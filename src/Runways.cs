@@ -133,8 +133,8 @@ namespace FlightMap
 
             // The glide slope is anchored 300m past the threshold and samples step backwards from
             // that point. So d=600 is 300m short of the threshold and d=12000 is 11700m short.
-            Vector3 firstSample = end.Threshold + dir * 300f;
-            float slopeTan = Mathf.Tan(3f * Mathf.Deg2Rad);
+            Vector3 anchor = end.Threshold + dir * Route.AimPointDistance;
+            float slopeTan = Mathf.Tan(Route.GlideSlopeDegrees * Mathf.Deg2Rad);
 
             float? worst = null;
 
@@ -142,11 +142,11 @@ namespace FlightMap
             {
                 // At d=600 the slope is about 31m above the anchor point, since tan 3° is about
                 // 0.0524.
-                float glideHeight = firstSample.y + slopeTan * d;
+                float glideHeight = anchor.y + slopeTan * d;
 
                 for (int i = -1; i <= 1; i++)
                 {
-                    Vector3 sample = firstSample - dir * d + side * (lateralStep * i);
+                    Vector3 sample = anchor - dir * d + side * (lateralStep * i);
 
                     // Points off the height map are skipped. If every point is skipped, the margin
                     // stays null.
