@@ -1,4 +1,4 @@
-// Stand-in for the game's flight scene (Assets.Scripts.Flight, .Flight.UI, .UI, .Levels, .Missions): the scene, its local player, flight UI, UI scale and level.
+// Stand-in for the game's flight scene (Assets.Scripts.Flight, .Flight.UI, .UI, .Levels): the scene, its local player, flight UI, UI scale and level.
 using System;
 using System.Runtime.CompilerServices;
 using Assets.Scripts.Craft;
@@ -82,13 +82,5 @@ namespace Assets.Scripts.Levels
         {
             if (AllowAutopilot) AutopilotEnabled = !AutopilotEnabled;
         }
-    }
-}
-
-namespace Assets.Scripts.Missions
-{
-    /// <summary>Nothing of the game's missions is used; this keeps the namespace that RouteAutopilot names.</summary>
-    public static class Placeholder
-    {
     }
 }
